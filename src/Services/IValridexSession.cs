@@ -1,0 +1,12 @@
+namespace RalviBex.Services;
+
+/// <summary>
+/// Positional record: immutable, with value equality over all members.
+/// </summary>
+public record ValridexLoginResult(
+    bool Success,
+    string? ReportUrl,
+    string? ErrorMessage,
+    IValridexSession? Session);
+
+public record PnrClientIdResult(bool Success, string? ClientId);
