@@ -47,7 +47,7 @@ public class ValridexSign
     public bool NoneAir { get; set; } = false;
 
     [MaxLength(20)]
-    public string VendorFT { get; set; }
+    public string? VendorFT { get; set; }
     
     [MaxLength(10)]
     public string Currency { get; set; } = "LYD";  // عملة السقف والتسجيل في Vidcom

@@ -10,3 +10,8 @@ public record ValridexLoginResult(
     IValridexSession? Session);
 
 public record PnrClientIdResult(bool Success, string? ClientId);
+
+/// <summary>An open, signed-in portal session, kept for the PNR lookups and closed on dispose.</summary>
+public interface IValridexSession : IDisposable
+{
+}

@@ -100,7 +100,7 @@ namespace RalviBex.Services
         /// Parts are trimmed and uppercased, and a null part becomes empty. A null coupon and an
         /// empty coupon therefore give the same key, e.g. "8340464960||TKT|".
         /// </summary>
-        private static string LineKey(string ticket, string? coupon, string? status, string? issueDate) =>
+        internal static string LineKey(string ticket, string? coupon, string? status, string? issueDate) =>
             string.Join('|', ticket?.Trim(), coupon?.Trim(), status?.Trim(), issueDate?.Trim()).ToUpperInvariant();
     }
 }

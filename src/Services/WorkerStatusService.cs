@@ -8,7 +8,7 @@ public record AccountRunInfo(
     int RowsInReport,
     int Inserted,
     int ClientIdsUpdated,
-    string Error);
+    string? Error = null);
 
 /// <summary>لقطة من حالة العامل (للعرض في الواجهة)</summary>
 public record WorkerStatusSnapshot(
