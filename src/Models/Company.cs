@@ -20,7 +20,7 @@ public class Company
     [Key]
     public int Id { get; set; }
 
-    [Required]
+    [Required(ErrorMessage = "أدخل اسم الشركة")]
     [MaxLength(200)]
     public string Name { get; set; } = string.Empty;
 

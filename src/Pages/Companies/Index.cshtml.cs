@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.EntityFrameworkCore;
 using RalviBex.Data;
@@ -14,6 +15,26 @@ public class IndexModel : PageModel
     public List<CompanyRow> Companies { get; set; } = new();
 
     public IndexModel(ValridexDbContext db) { _db = db; }
+
+    /// <summary>The company the form adds; its id is the one import-accounts takes as --comp.</summary>
+    [BindProperty]
+    public Company NewCompany { get; set; } = new();
+
+    public async Task<IActionResult> OnPostAsync()
+    {
+        if (!ModelState.IsValid)
+        {
+            await OnGetAsync();
+            return Page();
+        }
+
+        NewCompany.Name = NewCompany.Name.Trim();
+        NewCompany.SqlitePath = string.IsNullOrWhiteSpace(NewCompany.SqlitePath) ? null : NewCompany.SqlitePath.Trim();
+        _db.Companies.Add(NewCompany);
+        await _db.SaveChangesAsync();
+        TempData["SuccessMessage"] = $"تمت إضافة الشركة {NewCompany.Name} برقم {NewCompany.Id}.";
+        return RedirectToPage();
+    }
 
     public async Task OnGetAsync()
     {
