@@ -151,6 +151,8 @@ public class ValridexImportWorker : BackgroundService
             var stoppedText = string.Join("، ", stopped.Select(x => $"الشركة {x.CompanyId}: {x.Reason}"));
             _logger.LogWarning("[اشتراك] القراءة موقوفة - {Stopped}", stoppedText);
             _status.SetStep(null, "القراءة موقوفة - " + stoppedText);
+            // The step is cleared when the cycle ends, so the reason is also kept as the last error.
+            _status.Error("القراءة موقوفة - " + stoppedText);
         }
 
         _logger.LogInformation("عدد الحسابات الفعّالة: {Count}", allAccounts.Count);
