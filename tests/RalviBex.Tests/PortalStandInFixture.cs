@@ -38,10 +38,12 @@ public class PortalStandInFixture : IAsyncLifetime
                 ["PNRB02"] = ["EMAIL X@Y.LY", "NOTE RALNEREX-555"],
             }
         };
-        var file = Path.Combine(Path.GetTempPath(), $"ralvibex-portal-{Guid.NewGuid():N}.json");
+        // A folder of its own as content root: the test folder's appsettings.json is the program's.
+        var dir = Directory.CreateTempSubdirectory("ralvibex-portal-").FullName;
+        var file = Path.Combine(dir, "portal-data.json");
         await File.WriteAllTextAsync(file, JsonSerializer.Serialize(data));
 
-        _app = RalviBex.Stubs.Program.Build(["--urls", "http://127.0.0.1:0", "--DataFile", file]);
+        _app = RalviBex.Stubs.Program.Build(["--urls", "http://127.0.0.1:0", "--contentRoot", dir, "--DataFile", file]);
         await _app.StartAsync();
         BaseUrl = _app.Urls.First();
     }
