@@ -47,38 +47,12 @@ public class ValridexDbContext : DbContext
         private const string LockSql = "GET_LOCK('__EFMigrationsLock',-1)";
         private const string PortableLockSql = "(GET_LOCK('__EFMigrationsLock',31536000) + 0*9223372036854775807)";
 
-        private static void Rewrite(DbCommand command)
+        // Called once the command's text is set, before any execute path (reader or scalar, sync or async).
+        public override DbCommand CommandInitialized(CommandEndEventData eventData, DbCommand result)
         {
-            if (command.CommandText.Contains(LockSql, StringComparison.Ordinal))
-                command.CommandText = command.CommandText.Replace(LockSql, PortableLockSql, StringComparison.Ordinal);
-        }
-
-        public override InterceptionResult<DbDataReader> ReaderExecuting(DbCommand command,
-            CommandEventData eventData, InterceptionResult<DbDataReader> result)
-        {
-            Rewrite(command);
+            if (result.CommandText.Contains(LockSql, StringComparison.Ordinal))
+                result.CommandText = result.CommandText.Replace(LockSql, PortableLockSql, StringComparison.Ordinal);
             return result;
-        }
-
-        public override ValueTask<InterceptionResult<DbDataReader>> ReaderExecutingAsync(DbCommand command,
-            CommandEventData eventData, InterceptionResult<DbDataReader> result, CancellationToken cancellationToken = default)
-        {
-            Rewrite(command);
-            return ValueTask.FromResult(result);
-        }
-
-        public override InterceptionResult<object> ScalarExecuting(DbCommand command,
-            CommandEventData eventData, InterceptionResult<object> result)
-        {
-            Rewrite(command);
-            return result;
-        }
-
-        public override ValueTask<InterceptionResult<object>> ScalarExecutingAsync(DbCommand command,
-            CommandEventData eventData, InterceptionResult<object> result, CancellationToken cancellationToken = default)
-        {
-            Rewrite(command);
-            return ValueTask.FromResult(result);
         }
     }
 }
