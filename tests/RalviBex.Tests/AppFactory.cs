@@ -2,7 +2,6 @@ using System.Net;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RalviBex.Data;
 
@@ -34,8 +33,7 @@ public class AppFactory : WebApplicationFactory<Program>
         foreach (var (key, value) in _settings) builder.UseSetting(key, value);
     }
 
-    public ValridexDbContext NewDb() => new(new DbContextOptionsBuilder<ValridexDbContext>()
-        .UseMySQL(ConnectionString).Options);
+    public ValridexDbContext NewDb() => TestDatabase.Open(ConnectionString);
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 

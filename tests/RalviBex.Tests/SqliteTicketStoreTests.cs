@@ -17,7 +17,7 @@ public class SqliteTicketStoreTests
     [Fact]
     public async Task TryBeginRead_WaitsWhileTransferProgramHoldsTheFile()
     {
-        var path = Path.Combine(Path.GetTempPath(), $"ralvibex-test-{Guid.NewGuid():N}.db");
+        var path = TestDatabase.TempFile("db");
         var store = new SqliteTicketStore();
 
         // A new file gets its tables and is reserved for this reader.

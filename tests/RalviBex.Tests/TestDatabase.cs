@@ -16,8 +16,10 @@ public abstract class TestDatabase : IAsyncLifetime
     protected string DatabaseName { get; } = "rbx_test_" + Guid.NewGuid().ToString("N")[..16];
     protected string ConnectionString => $"{Server}Database={DatabaseName};";
 
-    protected ValridexDbContext NewDb() => new(new DbContextOptionsBuilder<ValridexDbContext>()
-        .UseMySQL(ConnectionString).Options);
+    protected ValridexDbContext NewDb() => Open(ConnectionString);
+
+    public static ValridexDbContext Open(string connectionString) => new(new DbContextOptionsBuilder<ValridexDbContext>()
+        .UseMySQL(connectionString).Options);
 
     public virtual async Task InitializeAsync()
     {
@@ -40,6 +42,6 @@ public abstract class TestDatabase : IAsyncLifetime
         return company;
     }
 
-    protected static string TempFile(string ext) =>
+    public static string TempFile(string ext) =>
         Path.Combine(Path.GetTempPath(), $"ralvibex-test-{Guid.NewGuid():N}.{ext}");
 }

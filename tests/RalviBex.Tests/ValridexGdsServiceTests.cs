@@ -39,7 +39,7 @@ public class ValridexGdsServiceTests : IClassFixture<PortalStandInFixture>, IAsy
     [Fact]
     public async Task SignIn_ReadsTheDaysReport_StoresIt_AndFillsClientIdsInMySqlAndSqlite()
     {
-        var sqlite = Path.Combine(Path.GetTempPath(), $"ralvibex-test-{Guid.NewGuid():N}.db");
+        var sqlite = TestDatabase.TempFile("db");
         var account = await AddAccountAsync("agent1", "pass1", new Company { Name = "ألفا", StorageTarget = TicketStorage.Both, SqlitePath = sqlite });
         var today = DateOnly.FromDateTime(DateTime.Today);
 
