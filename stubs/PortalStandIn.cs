@@ -1,7 +1,8 @@
 // Stand-in for the Valridex agent portal, which can't be had here. It serves what
 // src/Services/ValridexGdsService.cs drives, from the users, tickets and PNR contact lines of
-// PortalData: the login page (jQuery click handler calling the DoLogin service), the home page with
-// its quick-entry tab, the sales report viewer for a quick-entry session, and the PNR page.
+// PortalData: the login page (jQuery click handler calling the DoLogin service, an alert for an
+// empty field), the home page with its quick-entry tab, the sales report viewer for a quick-entry
+// session, and the PNR page.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
@@ -39,6 +40,7 @@ public static class PortalStandIn
             <script>
             $(function () {
               $("#btnLogin").on("click", function () {
+                if (!$("#txtSineCode").val() || !$("#txtPassword").val()) { alert("Enter the sign code and the password"); return; }
                 $.ajax({
                   url: "WebServices/LoginWs.asmx/DoLogin", type: "POST", contentType: "application/json; charset=utf-8",
                   data: JSON.stringify({ loginRq: { UserName: $("#txtSineCode").val(), Password: $("#txtPassword").val() } }),

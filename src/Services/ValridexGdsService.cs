@@ -269,15 +269,12 @@ namespace RalviBex.Services
 
                     return null;
                 }
-                catch (UnhandledAlertException)
+                catch (UnhandledAlertException ex)
                 {
                     // رسالة alert نصية في الصفحة
-                    var alert = d.SwitchTo().Alert();
-                    string t = alert.Text;
-                    // The alert has to be accepted, or every later command would throw
-                    // UnhandledAlertException.
-                    alert.Accept();
-                    return $"رفضت صفحة الدخول البيانات: {t}";
+                    // Chrome's default prompt handling has already dismissed the alert when this
+                    // is raised, so its text is read from the exception.
+                    return $"رفضت صفحة الدخول البيانات: {ex.AlertText}";
                 }
                 catch (StaleElementReferenceException)
                 {

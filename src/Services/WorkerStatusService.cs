@@ -186,6 +186,10 @@ public class WorkerStatusService
             // allowed.
             lock (_lock)
             {
+                // A Resume between the check above and this lock sent no signal, since the worker
+                // was not yet marked paused, so the flag is read again here.
+                if (!_pauseRequested)
+                    break;
                 // This keeps the first pause time across repeated loop passes.
                 if (!_isPaused)
                     _pausedAt = DateTime.Now;

@@ -117,9 +117,9 @@ public static class AccountImporter
             {
                 Id = newId, // 0 => let the database assign it
                 CompId = compId,
-                Username = src.Username,
-                PasswordEncrypted = src.Password,
-                LoginUrl = src.LoginUrl,
+                Username = src.Username ?? string.Empty,
+                PasswordEncrypted = src.Password ?? string.Empty,
+                LoginUrl = src.LoginUrl ?? string.Empty,
                 StartDate = start,
                 IsActive = src.IsActive,
                 NoFile = src.NoFile,
@@ -133,7 +133,9 @@ public static class AccountImporter
             foreach (var ag in sourceAgents.Where(x => x.UserId == src.UserId).Select(x => x.AgentId).Distinct(StringComparer.OrdinalIgnoreCase))
                 account.NoneAirAgents.Add(new NoneAirAgent { AgentId = ag });
 
-            db.ValridexSigns.Add(account);
+            // A renumbered account is added only after the others are saved (see below).
+            if (newId != 0)
+                db.ValridexSigns.Add(account);
             added++;
 
             var agents = account.NoneAirAgents.Count == 0
@@ -159,6 +161,10 @@ public static class AccountImporter
             return 0;
         }
 
+        await db.SaveChangesAsync();
+        // Saved after the explicit ids, so an auto-assigned id cannot take the id of a later
+        // source account.
+        db.ValridexSigns.AddRange(renumbered.Select(x => x.New));
         await db.SaveChangesAsync();
         await tx.CommitAsync();
 
@@ -205,9 +211,9 @@ public static class AccountImporter
             {
                 accounts.Add(new SourceAccount(
                     UserId: r.GetInt32(0),
-                    Username: r.GetString(1),
-                    Password: r.GetString(2),
-                    LoginUrl: r.GetString(3),
+                    Username: Text(r, 1),
+                    Password: Text(r, 2),
+                    LoginUrl: Text(r, 3),
                     IsActive: Flag(r, 4),
                     NoFile: Flag(r, 5),
                     Currency: Text(r, 6),

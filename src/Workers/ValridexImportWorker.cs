@@ -161,22 +161,22 @@ public class ValridexImportWorker : BackgroundService
         // below.
         await MarkRunningAsync(db, true, null, ct);
 
-        // إن كان برنامج النقل يعمل الآن على MySQL (IsButootaRead = 1) فلا نقرأ حسابات الشركات التي تحفظ فيها
-        var mySqlFree = !await db.ReaderStatuses
-            .AsNoTracking()
-            .Where(x => x.RunningId == 1)
-            .Select(x => x.IsButootaRead)
-            .FirstOrDefaultAsync(ct);
-        if (!mySqlFree)
-        {
-            _logger.LogWarning("[reader_status] برنامج النقل يعمل الآن على MySQL (IsButootaRead = 1) - لن نقرأ حسابات الشركات التي تحفظ فيها");
-        }
-
         // Paths that differ only in letter case share one reservation and one release.
         var sqliteFree = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         string? lastError = null;
         try
         {
+            // إن كان برنامج النقل يعمل الآن على MySQL (IsButootaRead = 1) فلا نقرأ حسابات الشركات التي تحفظ فيها
+            var mySqlFree = !await db.ReaderStatuses
+                .AsNoTracking()
+                .Where(x => x.RunningId == 1)
+                .Select(x => x.IsButootaRead)
+                .FirstOrDefaultAsync(ct);
+            if (!mySqlFree)
+            {
+                _logger.LogWarning("[reader_status] برنامج النقل يعمل الآن على MySQL (IsButootaRead = 1) - لن نقرأ حسابات الشركات التي تحفظ فيها");
+            }
+
             // نحجز ملفات SQLite للشركات التي تحفظ عندها (انظر SqliteTicketStore)،
             // حجز واحد لكل ملف مهما تكرّر في الحسابات
             foreach (var path in allAccounts

@@ -44,7 +44,8 @@ public class AccountImporterTests : TestDatabase
     {
         var file = OldAppFile(
             "(5, ' agent1 ', 'cGFzcw==', 'http://portal.example/Alpha/VARS/Agent/login.aspx', 1, 0, 'USD', 0, NULL)," +
-            "(7, 'agent2', 'cGFzcw==', 'http://portal.example/Beta/VARS/Agent/login.aspx', 0, 1, '', 1, 'V77')",
+            "(7, 'agent2', 'cGFzcw==', 'http://portal.example/Beta/VARS/Agent/login.aspx', 0, 1, '', 1, 'V77')," +
+            "(8, NULL, NULL, NULL, 1, 0, 'LYD', 0, NULL)",
             "(7, 'ag1'), (7, 'AG1'), (7, ' ')");
 
         var unknown = await RunProgramAsync(ConnectionString, "import-accounts", file, "--comp", "999");
@@ -54,17 +55,19 @@ public class AccountImporterTests : TestDatabase
         var company = await AddCompanyAsync();
         var run = await RunProgramAsync(ConnectionString, "import-accounts", file, "--comp", company.Id.ToString(), "--start", "2026-11-03");
         Assert.True(run.Code == 0, run.Output);
-        Assert.Contains("DONE: 2 account(s) added, 0 skipped.", run.Output);
+        Assert.Contains("DONE: 3 account(s) added, 0 skipped.", run.Output);
 
         await using var db = NewDb();
         var signs = await db.ValridexSigns.Include(s => s.NoneAirAgents).OrderBy(s => s.Id).ToListAsync();
-        Assert.Equal(new[] { 5, 7 }, signs.Select(s => s.Id));
+        Assert.Equal(new[] { 5, 7, 8 }, signs.Select(s => s.Id));
         Assert.All(signs, s => Assert.Equal(company.Id, s.CompId));
         Assert.Equal(("agent1", "USD", true, (string?)null, new DateTime(2026, 11, 3)),
             (signs[0].Username, signs[0].Currency, signs[0].IsActive, signs[0].VendorFT, signs[0].StartDate!.Value));
         Assert.Equal(("LYD", false, true, true, "V77"),
             (signs[1].Currency, signs[1].IsActive, signs[1].NoFile, signs[1].NoneAir, signs[1].VendorFT));
         Assert.Equal("ag1", Assert.Single(signs[1].NoneAirAgents).AgentId);
+        // An old row without username, password and login URL is still imported, with empty values.
+        Assert.Equal(("", "", ""), (signs[2].Username, signs[2].PasswordEncrypted, signs[2].LoginUrl));
     }
 
     [Fact]
@@ -98,14 +101,18 @@ public class AccountImporterTests : TestDatabase
             Assert.Equal(new[] { "same", "owner", "fresh" },
                 (await db.ValridexSigns.OrderBy(s => s.Id).ToListAsync()).Select(s => s.Username));
 
+        // The renumbered account's new id must not take id 4 of a later account of the same run.
+        file = OldAppFile(
+            "(2, 'other', 'cA==', 'u', 1, 0, 'LYD', 1, 'V1'), (4, 'later', 'cA==', 'u', 1, 0, 'LYD', 0, NULL)", "(2, 'AGX')");
         await using (var db = NewDb())
             Assert.Equal(0, await AccountImporter.RunAsync(["import-accounts", file, "--comp", comp, "--renumber"], db));
         await using (var db = NewDb())
         {
             var other = await db.ValridexSigns.Include(s => s.NoneAirAgents).SingleAsync(s => s.Username == "other");
-            Assert.True(other.Id > 3);
+            Assert.True(other.Id > 4);
             Assert.Equal("AGX", Assert.Single(other.NoneAirAgents).AgentId);
-            Assert.Equal(4, await db.ValridexSigns.CountAsync());
+            Assert.Equal("later", (await db.ValridexSigns.FindAsync(4))!.Username);
+            Assert.Equal(5, await db.ValridexSigns.CountAsync());
         }
     }
 

@@ -76,7 +76,7 @@ public class ValridexGdsServiceTests : IClassFixture<PortalStandInFixture>, IAsy
     }
 
     [Fact]
-    public async Task SignIn_WithWrongPassword_GivesThePortalsRefusal()
+    public async Task SignIn_WithWrongOrEmptyPassword_GivesThePortalsRefusal()
     {
         var account = await AddAccountAsync("agent1", "wrong", new Company { Name = "بيتا" });
         using var scope = _app.Services.CreateScope();
@@ -86,5 +86,11 @@ public class ValridexGdsServiceTests : IClassFixture<PortalStandInFixture>, IAsy
         Assert.False(login.Success);
         Assert.Null(login.Session);
         Assert.Equal("رفضت Valridex الدخول: Invalid sign code or password", login.ErrorMessage);
+
+        // An empty password: the login page refuses it with an alert.
+        account = await AddAccountAsync("agent1", "", new Company { Name = "جاما" });
+        login = await scope.ServiceProvider.GetRequiredService<IValridexGdsService>()
+            .LoginAndBuildReportUrlAsync(account, DateOnly.FromDateTime(DateTime.Today), CancellationToken.None);
+        Assert.Equal("رفضت صفحة الدخول البيانات: Enter the sign code and the password", login.ErrorMessage);
     }
 }
