@@ -80,8 +80,9 @@ public class ValridexGdsServiceTests : IClassFixture<PortalStandInFixture>, IAsy
     {
         var account = await AddAccountAsync("agent1", "wrong", new Company { Name = "بيتا" });
         using var scope = _app.Services.CreateScope();
-        var login = await scope.ServiceProvider.GetRequiredService<IValridexGdsService>()
-            .LoginAndBuildReportUrlAsync(account, DateOnly.FromDateTime(DateTime.Today), CancellationToken.None);
+        var gds = scope.ServiceProvider.GetRequiredService<IValridexGdsService>();
+        var today = DateOnly.FromDateTime(DateTime.Today);
+        var login = await gds.LoginAndBuildReportUrlAsync(account, today, CancellationToken.None);
 
         Assert.False(login.Success);
         Assert.Null(login.Session);
@@ -89,8 +90,7 @@ public class ValridexGdsServiceTests : IClassFixture<PortalStandInFixture>, IAsy
 
         // An empty password: the login page refuses it with an alert.
         account = await AddAccountAsync("agent1", "", new Company { Name = "جاما" });
-        login = await scope.ServiceProvider.GetRequiredService<IValridexGdsService>()
-            .LoginAndBuildReportUrlAsync(account, DateOnly.FromDateTime(DateTime.Today), CancellationToken.None);
+        login = await gds.LoginAndBuildReportUrlAsync(account, today, CancellationToken.None);
         Assert.Equal("رفضت صفحة الدخول البيانات: Enter the sign code and the password", login.ErrorMessage);
     }
 }
