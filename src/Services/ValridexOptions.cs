@@ -10,7 +10,7 @@ namespace RalviBex.Services
         public int RetentionDays { get; set; } = 3;
         public int RequestTimeoutSeconds { get; set; } = 40;
         /// <summary>
-        /// FIX #8: The client identifier marker is configurable instead of hard-coded.
+        /// The client identifier marker is configurable instead of hard-coded.
         /// This should be set to this deployment's customer identifier.
         /// </summary>
         public string ClientIdMarker { get; set; } = "RALNEREX";

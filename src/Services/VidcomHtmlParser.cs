@@ -7,10 +7,10 @@ namespace RalviBex.Services
     /// <summary>
     /// Maps the 'salesreport' HTML table to VidcomData rows.
     ///
-    /// FIX #13: Uses HeaderMap to locate columns by header name instead of by fixed index.
-    /// FIX #14: Missing cells no longer cause skips - columns are read as null if absent.
+    /// Uses HeaderMap to locate columns by header name instead of by fixed index.
+    /// Missing cells no longer cause skips - columns are read as null if absent.
     ///          Logs how many rows were skipped.
-    /// FIX #15: Status is gated by an allowlist; anything unexpected becomes "MD".
+    /// Status is gated by an allowlist; anything unexpected becomes "MD".
     /// </summary>
     public class VidcomHtmlParser : IVidcomHtmlParser
     {
@@ -58,7 +58,7 @@ namespace RalviBex.Services
         }
 
         /// <summary>
-        /// FIX #15: Maps the Status value from Valridex into one of the standard values.
+        /// Maps the Status value from Valridex into one of the standard values.
         /// Standard statuses are kept as-is; anything unexpected becomes "Miscellaneous".
         /// </summary>
         public static string NormalizeStatus(string? raw)
@@ -149,7 +149,7 @@ namespace RalviBex.Services
                 return results;
             }
 
-            // FIX #14: Do not skip the entire row when a cell is missing; only skip when the row is structurally short.
+            // Do not skip the entire row when a cell is missing; only skip when the row is structurally short.
             int skippedDueToShortRow = 0;
             int skippedEmpty = 0;
             // Safe to call Max here because Ticket is known to be present. If the highest mapped
@@ -189,7 +189,7 @@ namespace RalviBex.Services
         }
 
         /// <summary>
-        /// FIX #13: Uses idx[prop] instead of fixed indices, and the Od() helper returns null for a missing cell.
+        /// Uses idx[prop] instead of fixed indices, and the Od() helper returns null for a missing cell.
         /// </summary>
         private static VidcomData MapRow(string[] v, Dictionary<string, int> idx, int signId, string currency)
         {
@@ -215,7 +215,7 @@ namespace RalviBex.Services
                 IssueDate    = Od("IssueDate"),
                 Flt          = Od("Flt"),
                 FlightDate   = Od("FlightDate"),
-                Status       = NormalizeStatus(Od("Status")), // FIX #15
+                Status       = NormalizeStatus(Od("Status")),
                 Fare         = ParseDecimal(Od("Fare")),
                 TotalTax     = ParseDecimal(Od("TotalTax")),
                 Comm         = ParseDecimal(Od("Comm")),

@@ -67,7 +67,7 @@ namespace RalviBex.Services
             var valid = rows.Where(r => !string.IsNullOrWhiteSpace(r.Ticket)).ToList();
             if (valid.Count == 0) return 0;
 
-            // FIX #10: Load only the tickets present in this batch; the signId filter means this is typically a single account.
+            // Load only the tickets present in this batch; the signId filter means this is typically a single account.
             var tickets = valid.Select(r => r.Ticket).Distinct().ToList();
             // The lookup uses the first row's SignId. Parse stamps one signId on every row of a
             // batch.
