@@ -189,39 +189,39 @@ namespace RalviBex.Services
         }
 
         /// <summary>
-        /// Uses idx[prop] instead of fixed indices, and the Od() helper returns null for a missing cell.
+        /// Uses idx[prop] instead of fixed indices, and the Cell() helper returns null for a missing cell.
         /// </summary>
         private static VidcomData MapRow(string[] v, Dictionary<string, int> idx, int signId, string currency)
         {
             // Local helper: returns null when the cell is missing or empty instead of throwing an IndexOutOfRange exception.
-            string? Od(string field) =>
+            string? Cell(string field) =>
                 idx.TryGetValue(field, out var i) && i < v.Length ? v[i] : null;
 
             // The coupon number may appear attached to the ticket itself (separated by a slash),
             // and the carrier code may precede the ticket separated by a space:
             //   "022 8340464960/1" -> Ticket "8340464960", CarrierId "022", Coupon "1"
             //   "022-8340464960/1" -> Ticket "022-8340464960", CarrierId null, Coupon "1"
-            var (ticket, carrierId, coupon) = NormalizeTicket(Od("Ticket"));
+            var (ticket, carrierId, coupon) = NormalizeTicket(Cell("Ticket"));
 
             var data = new VidcomData
             {
-                PaxName      = Od("PaxName"),
-                Pnr          = Od("Pnr"),
-                Route        = Od("Route"),
-                TktClass     = Od("TktClass"),
+                PaxName      = Cell("PaxName"),
+                Pnr          = Cell("Pnr"),
+                Route        = Cell("Route"),
+                TktClass     = Cell("TktClass"),
                 Ticket       = ticket,
                 Coupon       = coupon,
                 CarrierId    = carrierId,
-                IssueDate    = Od("IssueDate"),
-                Flt          = Od("Flt"),
-                FlightDate   = Od("FlightDate"),
-                Status       = NormalizeStatus(Od("Status")),
-                Fare         = ParseDecimal(Od("Fare")),
-                TotalTax     = ParseDecimal(Od("TotalTax")),
-                Comm         = ParseDecimal(Od("Comm")),
-                Total        = ParseDecimal(Od("Total")),
-                AgentId      = Od("AgentId"),
-                Balance      = ParseDecimal(Od("Balance")),
+                IssueDate    = Cell("IssueDate"),
+                Flt          = Cell("Flt"),
+                FlightDate   = Cell("FlightDate"),
+                Status       = NormalizeStatus(Cell("Status")),
+                Fare         = ParseDecimal(Cell("Fare")),
+                TotalTax     = ParseDecimal(Cell("TotalTax")),
+                Comm         = ParseDecimal(Cell("Comm")),
+                Total        = ParseDecimal(Cell("Total")),
+                AgentId      = Cell("AgentId"),
+                Balance      = ParseDecimal(Cell("Balance")),
                 SignId       = signId,
                 Curr             = currency,
                 InsertedDate     = DateTime.Now,
