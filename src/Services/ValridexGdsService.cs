@@ -343,7 +343,7 @@ namespace RalviBex.Services
             var wait = new WebDriverWait(driver, TimeSpan.FromSeconds(20));
 
             // Every call drives the same browser, so calls on one session must run one at a time.
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 try
                 {
@@ -384,8 +384,6 @@ namespace RalviBex.Services
                     return new PnrClientIdResult(false, null);
                 }
             }, ct);
-
-            return result;
         }
 
         // ---- منطق استخراج ClientId من صفوف جهات الاتصال ------------------------

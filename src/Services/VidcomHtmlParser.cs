@@ -203,7 +203,7 @@ namespace RalviBex.Services
             //   "022-8340464960/1" -> Ticket "022-8340464960", CarrierId null, Coupon "1"
             var (ticket, carrierId, coupon) = NormalizeTicket(Cell("Ticket"));
 
-            var data = new VidcomData
+            return new VidcomData
             {
                 PaxName      = Cell("PaxName"),
                 Pnr          = Cell("Pnr"),
@@ -228,8 +228,6 @@ namespace RalviBex.Services
                 IsTransfered     = false,
                 IsUpdated        = false
             };
-
-            return data;
         }
 
         /// <summary>
