@@ -22,7 +22,7 @@ if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("SE_CACHE_PATH")))
 }
 
 var importMode = args.Length > 0 &&
-                 args[0].Equals("import-accounts", StringComparison.OrdinalIgnoreCase);
+                 args[0].Equals(AccountImporter.Command, StringComparison.OrdinalIgnoreCase);
 
 // In import mode the host gets no arguments, so "import-accounts" is never read as a configuration
 // key. AccountImporter still receives the full args.

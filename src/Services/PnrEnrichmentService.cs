@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RalviBex.Data;
 using RalviBex.Models;
-using RalviBex.Services;
 
 namespace RalviBex.Services;
 
