@@ -159,7 +159,7 @@ public class IndexModel : PageModel
         LastReadAt       = Accounts.Max(a => a.LastInsertedDate);
 
         // ── Recent runs ──
-        // VedcomRuns.SignId references Vidcom_Signs.Id.
+        // VedcomRuns.SignId references ValridexSigns.Id.
         var names = accRows.ToDictionary(
             a => a.Id.ToString(),
             a => (username: a.Username, plat: ValridexSign.PlatformFromUrl(a.LoginUrl)));

@@ -1,6 +1,6 @@
 namespace RalviBex.Services
 {
-    /// <summary>Strongly-typed access to the "Valridex" section of appsettings.json. Passwords are NOT stored here.</summary>
+    /// <summary>Strongly-typed access to the "ValridexOptions" section of appsettings.json. Passwords are NOT stored here.</summary>
     public class ValridexOptions
     {
         public string ChromeDriverPath { get; set; } = string.Empty;

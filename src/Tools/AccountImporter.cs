@@ -8,7 +8,7 @@ using RalviBex.Models;
 namespace RalviBex.Tools;
 
 /// <summary>
-/// One-time importer: copies the ValriDex accounts from the old desktop app's
+/// One-time importer: copies the Valridex accounts from the old desktop app's
 /// SQLite database ("vedcom_row.db", table valridexSigns + NoneAir) into the
 /// app's database, for ONE chosen company. Run it once per company,
 /// after creating that company in the Companies page.
