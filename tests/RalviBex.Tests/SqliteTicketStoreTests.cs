@@ -1,19 +1,9 @@
-using Microsoft.Data.Sqlite;
 using RalviBex.Services;
 
 namespace RalviBex.Tests;
 
 public class SqliteTicketStoreTests
 {
-    private static object? Query(string path, string sql)
-    {
-        using var conn = new SqliteConnection($"Data Source={path};Pooling=false");
-        conn.Open();
-        using var cmd = conn.CreateCommand();
-        cmd.CommandText = sql;
-        return cmd.ExecuteScalar();
-    }
-
     [Fact]
     public async Task TryBeginRead_WaitsWhileTransferProgramHoldsTheFile()
     {
@@ -22,18 +12,18 @@ public class SqliteTicketStoreTests
 
         // A new file gets its tables and is reserved for this reader.
         Assert.True(await store.TryBeginReadAsync(path, CancellationToken.None));
-        Assert.Equal(1L, Query(path, "SELECT IsRunning FROM reader_status WHERE RunningId = 1"));
+        Assert.Equal(1L, TestDatabase.SqliteScalar(path, "SELECT IsRunning FROM reader_status WHERE RunningId = 1"));
 
         await store.EndReadAsync(path, "الحساب 3: فشل", CancellationToken.None);
-        Assert.Equal(0L, Query(path, "SELECT IsRunning FROM reader_status WHERE RunningId = 1"));
-        Assert.Equal("الحساب 3: فشل", Query(path, "SELECT ErrorMsg FROM reader_status WHERE RunningId = 1"));
+        Assert.Equal(0L, TestDatabase.SqliteScalar(path, "SELECT IsRunning FROM reader_status WHERE RunningId = 1"));
+        Assert.Equal("الحساب 3: فشل", TestDatabase.SqliteScalar(path, "SELECT ErrorMsg FROM reader_status WHERE RunningId = 1"));
 
-        Query(path, "UPDATE reader_status SET IsButootaRead = 1");
+        TestDatabase.SqliteScalar(path, "UPDATE reader_status SET IsButootaRead = 1");
         Assert.False(await store.TryBeginReadAsync(path, CancellationToken.None));
-        Assert.Equal(0L, Query(path, "SELECT IsRunning FROM reader_status WHERE RunningId = 1"));
+        Assert.Equal(0L, TestDatabase.SqliteScalar(path, "SELECT IsRunning FROM reader_status WHERE RunningId = 1"));
 
-        Query(path, "UPDATE reader_status SET IsButootaRead = 0");
+        TestDatabase.SqliteScalar(path, "UPDATE reader_status SET IsButootaRead = 0");
         Assert.True(await store.TryBeginReadAsync(path, CancellationToken.None));
-        Assert.Equal("الحساب 3: فشل", Query(path, "SELECT ErrorMsg FROM reader_status WHERE RunningId = 1"));
+        Assert.Equal("الحساب 3: فشل", TestDatabase.SqliteScalar(path, "SELECT ErrorMsg FROM reader_status WHERE RunningId = 1"));
     }
 }

@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using RalviBex.Data;
 using RalviBex.Models;
@@ -40,6 +41,16 @@ public abstract class TestDatabase : IAsyncLifetime
         db.Companies.Add(company);
         await db.SaveChangesAsync();
         return company;
+    }
+
+    /// <summary>The first value of a query on a SQLite file, as the transfer program would read it.</summary>
+    public static object? SqliteScalar(string path, string sql)
+    {
+        using var conn = new SqliteConnection($"Data Source={path};Pooling=false");
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = sql;
+        return cmd.ExecuteScalar();
     }
 
     public static string TempFile(string ext) =>

@@ -1,5 +1,4 @@
 using System.Text;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RalviBex.Models;
@@ -68,11 +67,8 @@ public class ValridexGdsServiceTests : IClassFixture<PortalStandInFixture>, IAsy
         Assert.Equal(new[] { ("PNRA01", "222", true), ("PNRB02", "555", true) },
             (await db.VidcomData.OrderBy(x => x.Pnr).ToListAsync()).Select(x => (x.Pnr, x.ClientId, x.IsUpdated)));
 
-        using var conn = new SqliteConnection($"Data Source={sqlite};Pooling=false");
-        conn.Open();
-        using var cmd = conn.CreateCommand();
-        cmd.CommandText = "SELECT group_concat(Pnr || '=' || ClientId || '/' || IsUpdated, ',') FROM (SELECT * FROM valridex_data ORDER BY Pnr)";
-        Assert.Equal("PNRA01=222/1,PNRB02=555/1", cmd.ExecuteScalar());
+        Assert.Equal("PNRA01=222/1,PNRB02=555/1", TestDatabase.SqliteScalar(sqlite,
+            "SELECT group_concat(Pnr || '=' || ClientId || '/' || IsUpdated, ',') FROM (SELECT * FROM valridex_data ORDER BY Pnr)"));
     }
 
     [Fact]
